@@ -160,7 +160,7 @@ namespace ZalvaVex
                         if (lk == null) { lines.Add("작품이 Iz Writer에서 열려 있어 프로그램이 받습니다: " + a0); code = 2; }
                         else
                         {
-                            Work work = Work.Load(a0, createRevs: false);
+                            Work work = Work.Load(a0, readOnly: false);
                             // Edits made while the work was closed are taken before the inbox
                             // drafts.
                             work.TakeClosedChanges();
@@ -205,7 +205,7 @@ namespace ZalvaVex
                 ok("new work empty", w.Manuscript.Children.Count == 0
                                      && Directory.GetFileSystemEntries(work).Select(Path.GetFileName).SequenceEqual(new[] { "work.json" }),
                    string.Join(",", Directory.GetFileSystemEntries(work).Select(Path.GetFileName)));
-                Work we0 = Work.Load(work, createRevs: false);
+                Work we0 = Work.Load(work, readOnly: false);
                 // An empty work reloads with its four groups and no documents, and has no files to
                 // adopt.
                 ok("empty work reload", we0.AllDocs().Count() == 0 && we0.Material.Children.Count == 4 && !we0.AdoptNewFiles());
@@ -303,7 +303,7 @@ namespace ZalvaVex
                 w.SaveJson();
 
                 // 저장 뒤 다시 열기
-                Work w2 = Work.Load(work, createRevs: false);
+                Work w2 = Work.Load(work, readOnly: false);
                 Doc d2 = w2.AllDocs().First(x => x.Id == d.Id);
                 // A reload keeps the sealed state, the rev number and the text.
                 ok("reload sealed", d2.Sealed && d2.Rev == 2 && d2.Text == d.Text, $"sealed={d2.Sealed} rev={d2.Rev} same={d2.Text == d.Text} [{d2.Text.Replace("\n", "|")}]");
@@ -332,7 +332,7 @@ namespace ZalvaVex
                 // A fixed past time lets the check below tell the file's time apart from the time
                 // of intake.
                 File.SetLastWriteTime(d3.FullPath, closedMark);     // 바깥이 고친 때
-                Work w3b = Work.Load(w3path, createRevs: false);
+                Work w3b = Work.Load(w3path, readOnly: false);
                 Doc d3b = w3b.AllDocs().First(x => x.Id == d3.Id);
                 List<Doc> cc = w3b.TakeClosedChanges();
                 ok("closed change → new rev", cc.Count == 1 && d3b.Rev == 2 && d3b.ReadRev(2) == d3b.Text
@@ -341,7 +341,7 @@ namespace ZalvaVex
                 // 새 회차의 시각은 파일이 고쳐진 때 — 받은 때(지금)가 아니다
                 ok("closed change keeps file time", d3b.RevInfoOf(2)?.Time == closedMark, d3b.RevInfoOf(2)?.Time.ToString("s"));
                 // A fresh load finds nothing left to take.
-                ok("closed change no repeat", Work.Load(w3path, createRevs: false).TakeClosedChanges().Count == 0);
+                ok("closed change no repeat", Work.Load(w3path, readOnly: false).TakeClosedChanges().Count == 0);
 
                 // rev 0인 글을 닫혀 있을 때 고치면 rev 1이 된다
                 Doc d6 = w3b.AddDoc(w3b.Manuscript, "9화");
@@ -352,7 +352,7 @@ namespace ZalvaVex
                 // it.
                 File.SetLastWriteTimeUtc(json6, jsonMark.AddMinutes(-5));
                 File.WriteAllText(d6.FullPath, "9화\r\n\r\n 닫혀 있을 때 처음 쓴 글.", new UTF8Encoding(false));
-                Work w3c = Work.Load(w3path, createRevs: false);
+                Work w3c = Work.Load(w3path, readOnly: false);
                 List<Doc> cc6 = w3c.TakeClosedChanges();
                 Doc d6b = w3c.AllDocs().First(x => x.Id == d6.Id);
                 // A rev-0 document edited while closed goes straight to rev 1.
@@ -366,7 +366,7 @@ namespace ZalvaVex
                    && Work.InboxName("10_퇴고1.txt").Item1 == 10 && Work.InboxName("10_퇴고1.txt").Item2 == "퇴고1"
                    && Work.InboxName("원고.txt").Item1 == int.MaxValue);
 
-                Work w4 = Work.Load(w3path, createRevs: false);
+                Work w4 = Work.Load(w3path, readOnly: false);
                 Doc d4 = w4.AllDocs().First(x => x.Id == d3.Id);
                 int baseRev = d4.Rev;
                 // A document's inbox folder mirrors its path without the extension.
@@ -419,7 +419,7 @@ namespace ZalvaVex
                     && File.Exists(Path.Combine(w4.InboxPath, "메모.txt"))
                     && File.ReadAllText(Path.Combine(w4.InboxPath, "처리 기록.txt"), Encoding.UTF8).Contains("건너뜀"),
                    string.Join(",", Directory.GetFileSystemEntries(w4.InboxPath).Select(Path.GetFileName)));
-                Work w5 = Work.Load(w3path, createRevs: false);
+                Work w5 = Work.Load(w3path, readOnly: false);
                 // TakeInbox saved work.json, so a fresh load sees the new document and the new
                 // revs and finds no closed change.
                 ok("inbox saved to json", w5.AllDocs().Any(x => x.Title == "71화 새 회차")
@@ -442,7 +442,7 @@ namespace ZalvaVex
                     ok("take skips open work", liveLock != null && tc == 2 && File.Exists(Path.Combine(idir, "01 원고2.txt")), $"code={tc}");
                 }
                 int tc2 = Take(new[] { w3path, "log=" + takeLog });
-                Doc d3t = Work.Load(w3path, createRevs: false).AllDocs().First(x => x.Id == d3.Id);
+                Doc d3t = Work.Load(w3path, readOnly: false).AllDocs().First(x => x.Id == d3.Id);
                 ok("take applies inbox", tc2 == 0 && d3t.Rev == baseRev + 4 && d3t.RevInfoOf(baseRev + 4)?.Note == "원고2"
                     && !Directory.Exists(idir) && File.ReadAllText(takeLog, Encoding.UTF8).Contains("받을 판에서 1개"),
                    $"code={tc2} rev{d3t.Rev} log={File.ReadAllText(takeLog, Encoding.UTF8).Replace("\r\n", "|")}");
@@ -497,7 +497,7 @@ namespace ZalvaVex
 
                     var t1 = Call("add_revs", new Dictionary<string, object>
                     { { "work", "엠시피 시험" }, { "doc", "원고/01화" }, { "revs", new List<object> { rev("초고1", "1화 첫 만남\n\n 초고1 글."), rev("초고2", "1화 첫 만남\n\n 초고2 글.") } } });
-                    Work mw = Work.Load(mwork, createRevs: false);
+                    Work mw = Work.Load(mwork, readOnly: false);
                     Doc md = mw.AllDocs().FirstOrDefault(x => x.File.Replace('\\', '/') == "원고/01화.txt");
                     ok("mcp add_revs new doc closed", !((bool)t1["err"]) && md != null && md.Revs.Count == 2
                        && md.RevInfoOf(2)?.Note == "초고2" && md.Text.Contains("초고2 글") && !Directory.Exists(Path.Combine(mwork, "받을 판", "원고")),
@@ -509,7 +509,7 @@ namespace ZalvaVex
                     // Sending text equal to the latest rev adds nothing. Here the document is
                     // found by its title.
                     ok("mcp add_revs same text skipped", !((bool)t2["err"])
-                       && Work.Load(mwork, createRevs: false).AllDocs().First(x => x.Id == md.Id).Revs.Count == 2, ((string)t2["text"]).Replace("\n", "|"));
+                       && Work.Load(mwork, readOnly: false).AllDocs().First(x => x.Id == md.Id).Revs.Count == 2, ((string)t2["text"]).Replace("\n", "|"));
 
                     // 읽기 — 지정한 회차
                     var t3 = Call("read_doc", new Dictionary<string, object> { { "work", mwork }, { "doc", "원고/01화.txt" }, { "rev", 1 } });
@@ -536,12 +536,12 @@ namespace ZalvaVex
                         // of adding a rev, and list_works reports the work as open.
                         ok("mcp open work → inbox only", lk != null && ((string)tA["text"]).Contains("열려 있음") && ((string)tO["text"]).Contains("열려 있어")
                            && File.Exists(Path.Combine(inDir, "01 퇴고1.txt"))
-                           && Work.Load(mwork, createRevs: true).AllDocs().First(x => x.Id == md.Id).Revs.Count == 2,
+                           && Work.Load(mwork, readOnly: true).AllDocs().First(x => x.Id == md.Id).Revs.Count == 2,
                            ((string)tO["text"]).Replace("\n", "|") + " / " + ((string)tA["text"]).Replace("\n", "|"));
                     }
                     // Once the lock is released, Take turns that inbox file into rev 3.
                     ok("mcp inbox taken after close", Take(new[] { mwork }) == 0
-                       && Work.Load(mwork, createRevs: false).AllDocs().First(x => x.Id == md.Id).RevInfoOf(3)?.Note == "퇴고1");
+                       && Work.Load(mwork, readOnly: false).AllDocs().First(x => x.Id == md.Id).RevInfoOf(3)?.Note == "퇴고1");
 
                     // 작업 기록 읽기
                     var tLog = Call("read_log", new Dictionary<string, object> { { "work", "엠시피 시험" } });
@@ -654,7 +654,7 @@ namespace ZalvaVex
                 ok("next episode title", w2.NextEpisodeTitle(w2.Manuscript) == "6화", w2.NextEpisodeTitle(w2.Manuscript));
                 // 저장 뒤 다시 읽기
                 w2.SaveJson();
-                Work wr = Work.Load(work, createRevs: false);
+                Work wr = Work.Load(work, readOnly: false);
                 Doc d1b = wr.AllDocs().FirstOrDefault(x => x.Id == d1.Id);
                 ok("new doc stays rev 0 after reload", d1b != null && d1b.Rev == 0 && d1b.Revs.Count == 0 && d1b.BeginEdit() && d1b.Rev == 1, $"rev{d1b?.Rev}");
                 ok("json round trip", wr.AllDocs().Count() == w2.AllDocs().Count()

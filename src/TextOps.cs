@@ -35,7 +35,7 @@ namespace ZalvaVex
         /// 글자 수(공백 포함, 공백 제외). 첫 줄 제목은 빼고 센다.
         /// 줄바꿈(\n, \r)은 세지 않고, 서로게이트 쌍은 한 글자로 센다.
         /// </summary>
-        public static (int with, int without) Count(string text)
+        public static (int total, int nospace) Count(string text)
         {
             if (string.IsNullOrEmpty(text)) { return (0, 0); }
             int with = 0, without = 0;
