@@ -602,7 +602,7 @@ namespace ZalvaVex
             string info = Environment.GetEnvironmentVariable("IZ_TEST_INFO");
             if (!string.IsNullOrEmpty(info))
                 try { File.WriteAllText(info, string.Format("dpi={0} device={1} size={2}x{3} screen={4}x{5}",
-                        Ui.Dpi(this), DeviceDpi, Width, Height,
+                        Ui.Dpi(this), Ui.DeviceDpi(this), Width, Height,
                         Screen.FromControl(this).WorkingArea.Width, Screen.FromControl(this).WorkingArea.Height)); } catch { }
             ed.Focus();
             RunTestView();

@@ -50,12 +50,16 @@ namespace ZalvaVex
             catch { }
         }
 
+        // Control.DeviceDpi(.NET 4.7)는 Mono에 없다 — 있으면 읽고, 없으면 96.
+        static readonly System.Reflection.PropertyInfo deviceDpi = typeof(Control).GetProperty("DeviceDpi");
+        public static int DeviceDpi(Control c) { return c != null && deviceDpi != null ? (int)deviceDpi.GetValue(c) : 96; }
+
         // 컨트롤의 DPI. 96으로만 알려 오면 시스템 DPI를 쓴다.
         static int sysDpi;
         public static int Dpi(Control c)
         {
             // A null control counts as 96.
-            int d = c?.DeviceDpi ?? 96;
+            int d = DeviceDpi(c);
             if (d != 96) return d;
             // 시스템 DPI는 한 번만 읽어 둔다.
             if (sysDpi == 0)
