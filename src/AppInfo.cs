@@ -25,6 +25,8 @@ namespace ZalvaVex
         /// variable falls back to VersionUrl.
         /// </summary>
         public static string UpdateUrl { get { return Environment.GetEnvironmentVariable("IZ_UPDATE_URL") ?? VersionUrl; } }
+        /// <summary>오류 신고를 받는 곳 — UpdateUrl처럼 IZ_REPORT_URL이 있으면 그것.</summary>
+        public static string ReportUrl { get { return Environment.GetEnvironmentVariable("IZ_REPORT_URL") ?? ReportUrlDefault; } }
 
         public static string ExePath { get { return Assembly.GetExecutingAssembly().Location; } }
 
