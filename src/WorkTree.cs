@@ -206,7 +206,8 @@ namespace ZalvaVex
                         || t.Tag is RevTag r && r.N == r.Doc.Rev;
             bool compared = t.Tag is RevTag c && c.Doc == currentDoc && c.N == compareRev;
             Rectangle box = new Rectangle(e.Bounds.X, e.Bounds.Y, Math.Max(e.Bounds.Width, Width - e.Bounds.X), e.Bounds.Height);
-            using (var back = new SolidBrush(selected ? Theme.C(AppInfo.AccentSoft) : BackColor)) e.Graphics.FillRectangle(back, box);
+            // Mono는 글자 칸보다 조금 넓게 흰 바탕을 깔아 두므로 그만큼 더 덮는다
+            using (var back = new SolidBrush(selected ? Theme.C(AppInfo.AccentSoft) : BackColor)) e.Graphics.FillRectangle(back, Rectangle.Inflate(box, 3, 1));
             Color fore = compared ? Theme.C(AppInfo.Accent) : t.Tag is RevTag ? Theme.C(AppInfo.Dim) : ForeColor;
             using (Font f = bold ? new Font(Font, FontStyle.Bold) : null)
                 TextRenderer.DrawText(e.Graphics, t.Text + (compared ? "  ◀ 비교" : ""), f ?? Font, box, fore,
