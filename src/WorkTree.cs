@@ -235,14 +235,14 @@ namespace ZalvaVex
             if (!(e.Data.GetData(typeof(TreeNode)) is TreeNode t) || !(TagNode(t) is Node n)) return;
             Point p = PointToClient(new Point(e.X, e.Y));
             TreeNode at = GetNodeAt(p);
-            if (DropOn(n, at, at != null && p.Y > at.Bounds.Top + at.Bounds.Height / 2)) Moved?.Invoke();
+            DropOn(n, at, at != null && p.Y > at.Bounds.Top + at.Bounds.Height / 2);
         }
 
         /// <summary>
         /// Moves n to where it was dropped: into a folder, or before a document (after it, when
         /// dropped on its lower half), or to the end of this tree's root on empty space. A rev
         /// line stands for its document. Work.Move refuses groups, a folder into itself and a
-        /// drop straight under 자료; the trash takes nothing by dragging.
+        /// drop straight under 자료; the trash takes nothing by dragging. A move that is made raises Moved.
         /// </summary>
         internal bool DropOn(Node n, TreeNode at, bool lowerHalf)
         {
@@ -254,8 +254,9 @@ namespace ZalvaVex
             if (target == null) { parent = IsManuscript ? Work.Manuscript : Work.Material; index = -1; }
             else if (!target.IsDoc) { parent = target; index = -1; }
             else { parent = target.Parent; index = parent.Children.IndexOf(target) + (lowerHalf ? 1 : 0); }
-            if (parent == Work.Trash || Work.IsInTrash(parent)) return false;
-            return Work.Move(n, parent, index);
+            if (parent == Work.Trash || Work.IsInTrash(parent) || !Work.Move(n, parent, index)) return false;
+            Moved?.Invoke();
+            return true;
         }
     }
 }
