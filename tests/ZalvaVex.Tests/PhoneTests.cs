@@ -9,7 +9,7 @@ namespace ZalvaVex.Tests
         /// <summary>Clicks through the view's own mouse handling.</summary>
         class ClickView : PhoneView
         {
-            public void Click(int x, int y)
+            public void Tap(int x, int y)
             {
                 OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
                 OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
@@ -47,7 +47,7 @@ namespace ZalvaVex.Tests
                 v.SourceClicked += (l, c) => { hitLine = l; hitCol = c; };
                 v.UserScrolled += (s, e) => scrolled++;
                 v.ScrollToSource(10, 0);
-                v.Click(v.Width / 2, 18);
+                v.Tap(v.Width / 2, 18);
                 Assert.Equal(10, hitLine);
                 Assert.InRange(hitCol, 3, TextOps.Lines(Text)[10].Length - 1);
                 Assert.Equal(0, scrolled);
