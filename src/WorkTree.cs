@@ -180,7 +180,7 @@ namespace ZalvaVex
         {
             base.OnNodeMouseClick(e);
             // 펼침 단추(+/−)를 누른 것은 문서를 여는 것이 아니다
-            if (e.X < e.Node.Bounds.Left) return;
+            if (HitTest(e.Location).Location == TreeViewHitTestLocations.PlusMinus) return;
             if (e.Button == MouseButtons.Right)
             {
                 SelectedNode = e.Node;
