@@ -10,16 +10,22 @@ namespace ZalvaVex.Tests
         static string Show(TreeNodeCollection ns) =>
             string.Join(" ", ns.Cast<TreeNode>().Select(t => t.Text + (t.Nodes.Count > 0 ? "(" + Show(t.Nodes) + ")" : "")));
 
+        /// <summary>A manuscript tree on screen over a new work that holds the folder 1부.</summary>
+        static WorkTree Make(out Work w, out Node part, out Form f)
+        {
+            var tree = new WorkTree { IsManuscript = true };
+            f = TestUi.Host(tree, 300, 400);
+            w = Work.Create(TestUi.TempDir(), "시험", 5500);
+            part = w.AddFolder(w.Manuscript, "1부");
+            return tree;
+        }
+
         [Fact]
         public void RebuildShowsFoldersDocsRevsAndTrashInOrder()
         {
-            string dir = TestUi.TempDir();
-            var tree = new WorkTree { IsManuscript = true };
-            Form f = TestUi.Host(tree, 300, 400);
+            WorkTree tree = Make(out Work w, out Node part, out Form f);
             try
             {
-                Work w = Work.Create(dir, "시험", 5500);
-                Node part = w.AddFolder(w.Manuscript, "1부");
                 Doc d1 = w.AddDoc(part, "1화\n\n 글", -1, true);
                 d1.Seal(); d1.BeginEdit(); d1.Save("1화\n\n 고친 글", "초고2");
                 w.AddDoc(w.Manuscript, "2화\n\n 아직 rev 없음");
@@ -43,19 +49,15 @@ namespace ZalvaVex.Tests
                 Assert.False(tree.Nodes[0].IsExpanded);
                 Assert.True(tree.NodeOf(d1).IsExpanded);
             }
-            finally { f.Dispose(); Directory.Delete(dir, true); }
+            finally { f.Dispose(); Directory.Delete(w.Dir, true); }
         }
 
         [Fact]
         public void DroppingMovesThroughWorkAndRefusedDropsChangeNothing()
         {
-            string dir = TestUi.TempDir();
-            var tree = new WorkTree { IsManuscript = true };
-            Form f = TestUi.Host(tree, 300, 400);
+            WorkTree tree = Make(out Work w, out Node part, out Form f);
             try
             {
-                Work w = Work.Create(dir, "시험", 5500);
-                Node part = w.AddFolder(w.Manuscript, "1부");
                 Doc a = w.AddDoc(w.Manuscript, "1화\n\n");
                 Doc b = w.AddDoc(w.Manuscript, "2화\n\n");
                 tree.Work = w;
@@ -76,7 +78,7 @@ namespace ZalvaVex.Tests
                 Assert.Same(part, a.Node.Parent);
                 Assert.Same(w.Manuscript, b.Node.Parent);
             }
-            finally { f.Dispose(); Directory.Delete(dir, true); }
+            finally { f.Dispose(); Directory.Delete(w.Dir, true); }
         }
     }
 }
