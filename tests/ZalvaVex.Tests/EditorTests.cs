@@ -87,6 +87,25 @@ namespace ZalvaVex.Tests
         }
 
         [Fact]
+        public void OpeningADocKeepsTheRawColourUntilNormalHandsTheEditorBack()
+        {
+            string dir = TestUi.TempDir();
+            var ed = new PlainEditor();
+            Form f = TestUi.Host(ed, 500, 300);
+            try
+            {
+                Work w = Work.Create(dir, "시험", 5500);
+                Color back = Color.FromArgb(30, 32, 36);
+                Theme.Raw(ed, back, Color.Gainsboro);   // 집중 모드의 색
+                new DocBinding(ed).Open(w.AddDoc(w.Manuscript, "1화\n\n"));   // 그 안에서 Ctrl+N
+                Assert.Equal(back.ToArgb(), ed.BackColor.ToArgb());
+                Theme.Normal(ed, Color.White, SystemColors.WindowText);
+                Assert.Equal(Theme.C(Color.White).ToArgb(), ed.BackColor.ToArgb());
+            }
+            finally { f.Dispose(); Directory.Delete(dir, true); }
+        }
+
+        [Fact]
         public void ParagraphStartsFollowBlankLinesNotLineBreaks()
         {
             // 제목 바로 다음 줄도 단락, 빈 줄 없이 이어진 줄은 한 단락, 끝의 빈 줄은 단락이 아니다
