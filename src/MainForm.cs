@@ -107,7 +107,9 @@ namespace ZalvaVex
             // Stop comes after the composing check, so while the IME is composing the timer keeps
             // ticking and retries. It never drops the update.
             lazy.Tick += (o, e) => { if (ed.Composing) return; lazy.Stop(); UpdateCounts(); UpdatePhone(); };
-            lazyCaret.Tick += (o, e) => { if (ed.Composing) return; lazyCaret.Stop(); if (rightHost.Visible && phonePane.Visible) { phone.Follow(ed.CaretLine); PhoneCaret(); } };
+            // The caret follows once the preview holds the text the caret is in: while lazy still
+            // waits to hand it on, this timer keeps ticking and retries.
+            lazyCaret.Tick += (o, e) => { if (ed.Composing || lazy.Enabled) return; lazyCaret.Stop(); if (rightHost.Visible && phonePane.Visible) { phone.Follow(ed.CaretLine); PhoneCaret(); } };
             ed.GotFocus += (o, e) => PhoneCaret();
             ed.LostFocus += (o, e) => PhoneCaret();
             lazyCompare.Tick += (o, e) => { if (ed.Composing) return; lazyCompare.Stop(); UpdateCompareMarks(); };
