@@ -850,7 +850,7 @@ namespace ZalvaVex
             ShowNotices();
             Doc d = wasLast ? w.AllDocs().FirstOrDefault(x => x.Id == settings.LastDoc) : null;
             if (d == null) d = Work.All(w.Manuscript).Where(n => n.IsDoc).Select(n => n.Doc).LastOrDefault();
-            if (d != null) OpenDoc(d); else { mainB.Open(null, 0); UpdateHeader(); }
+            if (d != null) OpenDoc(d); else { mainB.Open(null, 0); UpdateHeader(); UpdateCounts(); UpdatePhone(); }
             matB.Open(null, 0);
             btnMatPick.Text = "자료 문서 고르기 ▾";
             UpdateWorkButton();
