@@ -917,8 +917,7 @@ namespace ZalvaVex
             }
             // The material editor uses 1.5pt less than the main font, never below 9pt.
             matEd.Font = new Font(settings.FontName, Math.Max(9f, settings.FontSize - 1.5f) * Ui.Scale);
-            phone.SetLook(settings.PhoneWidth, settings.PhoneFont, "맑은 고딕");
-            lblPhoneInfo.Text = string.Format("{0}dp · {1}", settings.PhoneWidth, settings.PhoneFont);
+            ApplyPhoneLook();
             status.AutoIndent = settings.AutoIndent;
             status.Invalidate();
             btnParaNum.Look = settings.ParaNum ? ButtonLook.ToolOn : ButtonLook.Tool;
@@ -928,6 +927,12 @@ namespace ZalvaVex
             LayoutEd();
             gutter.Recount(); oldGutter.Recount();
             if (focusOn) { ApplyFocusColors(); UpdateFocusHint(); }
+        }
+
+        void ApplyPhoneLook()
+        {
+            phone.SetLook(settings.PhoneWidth, settings.PhoneFont, "맑은 고딕");
+            lblPhoneInfo.Text = string.Format("{0}dp · {1}", settings.PhoneWidth, settings.PhoneFont);
         }
 
         Font FocusFont() { return new Font(settings.FontName, settings.FocusFontSize * Ui.Scale); }
@@ -1974,6 +1979,7 @@ namespace ZalvaVex
                 f.ShowDialog(this);
             }
             settings.Save();   // 화면 글씨를 조절해 둔 값은 창을 닫을 때 저장함
+            ApplyPhoneLook();
         }
 
         // ═══════════════ 찾기·바꾸기 ═══════════════
