@@ -1466,7 +1466,7 @@ namespace ZalvaVex
         }
 
         // ═══════════════ 들여쓰기 ═══════════════
-        PlainEditor ActiveEditor { get { return matEd.Focused && !matEd.ReadOnly ? matEd : ed; } }
+        PlainEditor ActiveEditor { get { return ImeKeep.Focused(this) == matEd && !matEd.ReadOnly ? matEd : ed; } }
 
         void IndentChange(bool add)
         {
