@@ -1956,15 +1956,18 @@ namespace ZalvaVex
             {
                 // In focus mode the editor is widened by the scrollbar width plus 2, so edClip
                 // cuts the scrollbar off. RightMargin keeps line wrapping at the visible width, at
-                // least 50.
+                // least 50. Mono ignores RightMargin, so there the scrollbar is always kept, and
+                // lines wrap beside it, inside the visible width.
                 int capsW = SystemInformation.VerticalScrollBarWidth;
                 ed.SetBounds(gw, 0, w + capsW + 2, ch);
                 ed.RightMargin = Math.Max(50, w - 2);
+                if (PlainEditor.OnMono) ed.ScrollBars = RichTextBoxScrollBars.ForcedVertical;
             }
             else
             {
                 ed.SetBounds(gw, 0, w, ch);
                 if (ed.RightMargin != 0) ed.RightMargin = 0;
+                if (PlainEditor.OnMono) ed.ScrollBars = RichTextBoxScrollBars.Vertical;
             }
         }
 
