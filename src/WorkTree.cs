@@ -216,10 +216,19 @@ namespace ZalvaVex
 
         // ── 끌어 옮기기 ──
 
+        // Mono은 끌기가 시작된 자리의 줄로 ItemDrag를 알리므로, 누른 줄을 따로 기억해 둔다
+        TreeNode pressed;
+
+        protected override void OnMouseDown(MouseEventArgs e)
+        {
+            base.OnMouseDown(e);
+            pressed = GetNodeAt(e.Location);
+        }
+
         protected override void OnItemDrag(ItemDragEventArgs e)
         {
             base.OnItemDrag(e);
-            if (e.Item is TreeNode t && TagNode(t) is Node n && !n.Fixed && n != Work?.Trash && !Work.IsInTrash(n))
+            if ((pressed ?? e.Item) is TreeNode t && TagNode(t) is Node n && !n.Fixed && n != Work?.Trash && !Work.IsInTrash(n))
                 DoDragDrop(t, DragDropEffects.Move);
         }
 
