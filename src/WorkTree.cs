@@ -216,7 +216,7 @@ namespace ZalvaVex
 
         // ── 끌어 옮기기 ──
 
-        // Mono은 끌기가 시작된 자리의 줄로 ItemDrag를 알리므로, 누른 줄을 따로 기억해 둔다
+        // Mono는 끌기가 시작된 자리의 줄로 ItemDrag를 알리므로, 누른 줄을 따로 기억해 둔다
         TreeNode pressed;
 
         protected override void OnMouseDown(MouseEventArgs e)
