@@ -142,15 +142,18 @@ namespace ZalvaVex
             // 파일에서 글을 읽고, 남아 있는 판 기록으로 같은 판이 쌓이는 일을 막는다.
             foreach (var d in w.AllDocs())
             {
-                // A missing or unreadable file loads as empty text instead of failing the whole
-                // load.
+                // A missing file loads as empty text instead of failing the whole load. A file
+                // that is there but can't be read keeps the last rev's text and is not remembered,
+                // so the change checks take it once it reads.
+                bool read = true;
                 try { d.Text = Doc.FromFile(File.ReadAllText(d.FullPath, Encoding.UTF8)); }
-                catch { d.Text = ""; }
+                catch { d.Text = ""; read = !File.Exists(d.FullPath); }
                 d.LoadRevs();
                 d.Sealed = true;
                 // Example: work.json says rev 3 but revision files go up to 5, so Rev becomes 5.
                 if (d.Revs.Count > 0) d.Rev = Math.Max(d.Rev, d.Revs.Max(r => r.N));
-                d.Remember();
+                if (!read) d.Text = d.ReadRev(d.Revs.Count > 0 ? d.Revs.Max(r => r.N) : 0) ?? "";
+                else d.Remember();
                 d.JsonTitle = d.Title;
             }
             w.RememberJson();
@@ -375,7 +378,8 @@ namespace ZalvaVex
                     // TrimStart handles Dir with or without a trailing separator.
                     var rel = f.Substring(Dir.Length).TrimStart('\\', '/');
                     if (have.Contains(rel) || rel.EndsWith(".tmp.txt", StringComparison.OrdinalIgnoreCase)) continue;
-                    var text = ""; try { text = Doc.FromFile(File.ReadAllText(f, Encoding.UTF8)); } catch { }
+                    // A file that can't be read yet waits for the next call.
+                    string text; try { text = Doc.FromFile(File.ReadAllText(f, Encoding.UTF8)); } catch { continue; }
                     var doc = AdoptFile(rel, text, "바깥에서 새로 만듦");
                     Notices.Add("새 문서 '" + doc.Title + "'를 트리에 넣었습니다 (" + rel + ")");
                     have.Add(rel); any = true;
@@ -427,7 +431,8 @@ namespace ZalvaVex
                 try
                 {
                     var fi = new FileInfo(d.FullPath);
-                    if (!fi.Exists) continue;
+                    // A file that could not be read at load is left to the change checks.
+                    if (!fi.Exists || d.SeenLength < 0) continue;
                     bool changed;
                     if (d.Revs.Count > 0)
                     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 namespace ZalvaVex.Tests
@@ -53,6 +54,35 @@ namespace ZalvaVex.Tests
                 Assert.Equal(Path.Combine(dir, "3화 (3).txt"), Recycle.FreeName(dir, "3화", ".txt"));
                 Directory.CreateDirectory(Path.Combine(dir, "3화_이전버전"));
                 Assert.Equal(Path.Combine(dir, "3화_이전버전 (2)"), Recycle.FreeName(dir, "3화_이전버전", ""));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
+        public void TakeLeavesDocsThatCannotBeReadAsTheyAre()
+        {
+            string dir = TestUi.TempDir();
+            try
+            {
+                Work w = Work.Create(dir, "시험", 5500);
+                Doc withRev = w.AddDoc(w.Manuscript, "1화\n\n 본문", -1, true);
+                Doc noRev = w.AddDoc(w.Manuscript, "2화\n\n 판 없는 글");
+                w.SaveJson();
+                // 판 없는 글은 work.json보다 늦게 바뀐 것으로 보인다
+                File.SetLastWriteTimeUtc(noRev.FullPath, DateTime.UtcNow.AddMinutes(1));
+                string added = Path.Combine(dir, "원고", "3화.txt"), log = Path.Combine(dir, "take.log");
+                File.WriteAllText(added, "3화\r\n\r\n 바깥에서 쓴 글");
+                // 다른 프로그램이 세 글을 잠가 둔 동안 받기
+                using (new FileStream(withRev.FullPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                using (new FileStream(noRev.FullPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                using (new FileStream(added, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+                    typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--take", dir, "log=" + log } });
+                Work back = Work.Load(dir, true);
+                Doc a = back.AllDocs().First(d => d.Id == withRev.Id), b = back.AllDocs().First(d => d.Id == noRev.Id);
+                Assert.True(a.Text == "1화\n\n 본문" && a.Revs.Count == 1, File.ReadAllText(log));
+                Assert.True(b.Text == "2화\n\n 판 없는 글" && b.Revs.Count == 0, File.ReadAllText(log));
+                Assert.Equal(2, back.AllDocs().Count());
+                Assert.Equal("3화\r\n\r\n 바깥에서 쓴 글", File.ReadAllText(added));
             }
             finally { Directory.Delete(dir, true); }
         }
