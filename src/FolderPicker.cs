@@ -208,7 +208,9 @@ namespace ZalvaVex
                     foreach (TreeNode r in tree.Nodes)
                     {
                         string rp = ((string)r.Tag).TrimEnd('\\');
-                        if (full.StartsWith(rp, StringComparison.OrdinalIgnoreCase))
+                        // As below, the separator keeps a root "C:\Novel" from matching "C:\Novel2". A
+                        // root that is only a separator, such as "/", matches every full path.
+                        if (full.StartsWith(rp.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || string.Equals(rp, full, StringComparison.OrdinalIgnoreCase))
                             if (best == null || rp.Length > ((string)best.Tag).TrimEnd('\\').Length) best = r;
                     }
                     if (best == null) return;
