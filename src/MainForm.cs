@@ -908,6 +908,7 @@ namespace ZalvaVex
         void ApplySettings()
         {
             Font ef = new Font(settings.FontName, settings.FontSize * Ui.Scale);
+            Font[] olds = { ed.Font, oldEd.Font, matEd.Font };
             foreach (PlainEditor pe in new[] { ed, oldEd, matEd })
             {
                 // In focus mode the main editor keeps the focus font size.
@@ -917,6 +918,9 @@ namespace ZalvaVex
             }
             // The material editor uses 1.5pt less than the main font, never below 9pt.
             matEd.Font = new Font(settings.FontName, Math.Max(9f, settings.FontSize - 1.5f) * Ui.Scale);
+            // 바뀐 글꼴은 어느 편집기도 쓰지 않으면 놓아 준다 — 처음에 물려받은 창의 글꼴은 빼고
+            foreach (Font f in olds.Distinct())
+                if (f != Font && f != ed.Font && f != oldEd.Font && f != matEd.Font) f.Dispose();
             ApplyPhoneLook();
             status.AutoIndent = settings.AutoIndent;
             status.Invalidate();

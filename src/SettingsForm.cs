@@ -221,9 +221,10 @@ namespace ZalvaVex
             focusSample.Paint += (o, e) =>
             {
                 e.Graphics.Clear(S.FocusBack);
-                TextRenderer.DrawText(e.Graphics, " 비가 그친 아침이었다.", new Font(S.FontName, 11),
-                    new Rectangle(8, 0, focusSample.Width - 8, focusSample.Height), S.FocusFore,
-                    TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
+                using (Font f = new Font(S.FontName, 11))
+                    TextRenderer.DrawText(e.Graphics, " 비가 그친 아침이었다.", f,
+                        new Rectangle(8, 0, focusSample.Width - 8, focusSample.Height), S.FocusFore,
+                        TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter);
             };
             Add(L("보기"), Row(focusSample));
 
