@@ -1000,6 +1000,8 @@ namespace ZalvaVex
         ContextMenuStrip TreeMenu(WorkTree tree, Node n)
         {
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
+            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
+            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
             // The Trash node itself is not "in trash". It gets its own menu below.
             bool inTrash = n != null && work.IsInTrash(n) && n != work.Trash;
             if (n == work.Trash)
@@ -1219,6 +1221,8 @@ namespace ZalvaVex
         ContextMenuStrip MaterialMenu()
         {
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
+            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
+            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
             if (work == null) return cm;
             foreach (Node g in work.Material.Children)
             {
@@ -1414,6 +1418,8 @@ namespace ZalvaVex
         ContextMenuStrip WorkMenu()
         {
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
+            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
+            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
             List<string> all = new List<string>();
             try { if (Directory.Exists(settings.RootDir)) all.AddRange(Directory.GetDirectories(settings.RootDir).Where(Work.IsWork).OrderBy(x => x)); }
             catch { }
@@ -1771,6 +1777,8 @@ namespace ZalvaVex
         ContextMenuStrip RevMenu()
         {
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
+            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
+            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
             Doc d = mainB.Doc;
             if (d == null) return cm;
             foreach (RevInfo r in d.Revs.Where(x => x.N != d.Rev).OrderByDescending(x => x.N))
