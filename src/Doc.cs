@@ -28,7 +28,7 @@ namespace ZalvaVex
         public string FullPath { get { return System.IO.Path.Combine(Work.Dir, File); } }
         public string RevDir { get { return System.IO.Path.Combine(Work.Dir, ".revs", Id); } }
         public string Title { get { return TextOps.TitleOf(Text); } }
-        public int CharsWithSpaces { get { return TextOps.Count(Text).Item1; } }
+        public int CharsWithSpaces { get { return TextOps.Count(Text).total; } }
         public int EffectiveGoal { get { return Goal > 0 ? Goal : Work.Goal; } }
 
         /// <summary>원고 묶음 안(보관함이 아닌)의 글.</summary>
@@ -81,7 +81,7 @@ namespace ZalvaVex
             // A new entry is inserted and the list re-sorted, so Revs stays ordered by N.
             if (r == null) { r = new RevInfo { N = Rev }; Revs.Add(r); Revs.Sort((a, b) => a.N.CompareTo(b.N)); }
             r.Time = Work.Now();
-            r.Chars = TextOps.Count(text).Item1;
+            r.Chars = TextOps.Count(text).total;
             if (note != null) r.Note = note;
             SaveRevs();
             Remember();
@@ -150,7 +150,7 @@ namespace ZalvaVex
             var r = RevInfoOf(Rev);
             if (r == null) { r = new RevInfo { N = Rev }; Revs.Add(r); Revs.Sort((a, b) => a.N.CompareTo(b.N)); }
             r.Time = Work.Now();
-            r.Chars = TextOps.Count(text).Item1;
+            r.Chars = TextOps.Count(text).total;
             r.Note = "고치던 글(바깥 수정 전)";
             SaveRevs();
         }
@@ -256,7 +256,7 @@ namespace ZalvaVex
                         if (nm.Length > 1 && int.TryParse(nm.Substring(1), out n) && RevInfoOf(n) == null)
                         {
                             string t = ReadRev(n) ?? "";
-                            Revs.Add(new RevInfo { N = n, Time = System.IO.File.GetLastWriteTime(f), Chars = TextOps.Count(t).Item1 });
+                            Revs.Add(new RevInfo { N = n, Time = System.IO.File.GetLastWriteTime(f), Chars = TextOps.Count(t).total });
                         }
                     }
             }

@@ -117,7 +117,7 @@ namespace ZalvaVex
                             ["capabilities"] = new Dictionary<string, object>
                             { ["tools"] = new Dictionary<string, object> { ["listChanged"] = false } },
                             ["serverInfo"] = new Dictionary<string, object>
-                            { ["name"] = "zalvavex", ["title"] = "ZalvaVex", ["version"] = "1.0.2.0" },
+                            { ["name"] = "zalvavex", ["title"] = "ZalvaVex", ["version"] = AppInfo.Version },
                             ["instructions"] = Guide,
                         };
                         break;
@@ -537,7 +537,7 @@ namespace ZalvaVex
             foreach (var f in Directory.GetFiles(folder, "*.txt"))
             {
                 var m = Work.InboxName(f);
-                if (m.Item1 != int.MaxValue) next = Math.Max(next, m.Item1 + 1);
+                if (m.num != int.MaxValue) next = Math.Max(next, m.num + 1);
             }
 
             var made = new List<string>();

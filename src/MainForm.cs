@@ -264,7 +264,7 @@ namespace ZalvaVex
             oldGutter = new ParaGutter(oldEd) { Dock = DockStyle.Left, Width = 44, BackColor = oldEd.BackColor, Visible = false };
             oldHost.Controls.Add(oldGutter);
             oldEd.BringToFront();
-            oldHead = HeadPanel(out lblOldHead, Color.FromArgb(246, 247, 249)); lblOldHead.ForeColor = AppInfo.Dim;
+            oldHead = HeadPanel(out lblOldHead, AppInfo.Panel); lblOldHead.ForeColor = AppInfo.Dim;
             Panel oldSide = new Panel { Dock = DockStyle.Fill };
             oldSide.Controls.Add(oldHost); oldSide.Controls.Add(oldHead); oldHost.BringToFront();
 
@@ -1575,7 +1575,7 @@ namespace ZalvaVex
             lblNewInfo.Text = "";
             lblOldHead.Text = "◀  이전 버전 rev " + compareRev + " (읽기 전용)";
             lblNewHead.Text = "새 버전 rev " + d.Rev + " (고칠 수 있음) · " + (cur != null ? WhenText(cur.Time) : "고치는 중")
-                + " · " + TextOps.N(TextOps.Count(ed.Text).Item1) + "자  ▶";
+                + " · " + TextOps.N(TextOps.Count(ed.Text).total) + "자  ▶";
         }
 
         void UpdateCompareMarks()
@@ -1584,8 +1584,8 @@ namespace ZalvaVex
             // Marks are rebuilt from both full texts each time, after typing pauses.
             string[] a = TextOps.Lines(oldEd.Text), b = TextOps.Lines(ed.Text);
             var marks = LineDiff.Mark(a, b);
-            oldEd.MarkLines(marks.Item1, Theme.C(OldColor));
-            ed.MarkLines(marks.Item2, Theme.C(NewColor));
+            oldEd.MarkLines(marks.oldOnly, Theme.C(OldColor));
+            ed.MarkLines(marks.newOnly, Theme.C(NewColor));
             // cmpMap is indexed by new-line index and holds an old-line index. SyncOld reads it
             // that way, so it must stay aligned with cmpNewStarts from the same b array.
             cmpMap = LineDiff.Align(a, b);

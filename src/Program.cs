@@ -362,9 +362,9 @@ namespace ZalvaVex
                 // ---- 받을 판 ----
 
                 // 받을 판 파일 이름: 앞의 번호와 메모. 번호가 없으면 맨 뒤로 간다
-                ok("inbox name", Work.InboxName("01 초고2.txt").Item1 == 1 && Work.InboxName("01 초고2.txt").Item2 == "초고2"
-                   && Work.InboxName("10_퇴고1.txt").Item1 == 10 && Work.InboxName("10_퇴고1.txt").Item2 == "퇴고1"
-                   && Work.InboxName("원고.txt").Item1 == int.MaxValue);
+                ok("inbox name", Work.InboxName("01 초고2.txt").num == 1 && Work.InboxName("01 초고2.txt").note == "초고2"
+                   && Work.InboxName("10_퇴고1.txt").num == 10 && Work.InboxName("10_퇴고1.txt").note == "퇴고1"
+                   && Work.InboxName("원고.txt").num == int.MaxValue);
 
                 Work w4 = Work.Load(w3path, readOnly: false);
                 Doc d4 = w4.AllDocs().First(x => x.Id == d3.Id);
@@ -667,7 +667,7 @@ namespace ZalvaVex
                 // Worked example: the title line and newlines are not counted. The body has a
                 // space, 가, a space, 나, a tab, 다 and one emoji. That gives 7 with whitespace and 4
                 // without, with the emoji's surrogate pair counted once.
-                ok("count with/without", c1.Item1 == 7 && c1.Item2 == 4, $"{c1.Item1}/{c1.Item2}");
+                ok("count with/without", c1.total == 7 && c1.nospace == 4, $"{c1.total}/{c1.nospace}");
                 // The first line is trimmed, and empty text gives "(제목 없음)".
                 ok("title of", TextOps.TitleOf("  3화 비 오는 골목 \n본문") == "3화 비 오는 골목" && TextOps.TitleOf("") == "(제목 없음)");
 
@@ -692,7 +692,7 @@ namespace ZalvaVex
                 string big = "제목\n\n" + string.Join("\n\n", Enumerable.Range(0, 3000).Select(i => " 문단 " + i + " 비가 그친 아침이었다. 하린은 우산을 접고 골목 끝에 섰다."));
                 System.Diagnostics.Stopwatch sw = System.Diagnostics.Stopwatch.StartNew();
                 (int n, int wCount) = TextOps.Count(big);
-                bool[] flags = LineDiff.Mark(TextOps.Lines(big), TextOps.Lines(big.Replace("문단 1500 ", "문단 1500 고침 "))).Item2;
+                bool[] flags = LineDiff.Mark(TextOps.Lines(big), TextOps.Lines(big.Replace("문단 1500 ", "문단 1500 고침 "))).newOnly;
                 sw.Stop();
                 // With one changed paragraph out of 3000, exactly one line must be flagged, and
                 // counting plus diff must finish in under 3 seconds.

@@ -51,7 +51,7 @@ namespace ZalvaVex
             Text = "설정 - ZalvaVex";
             Icon = AppInfo.AppIcon;
             Font = Ui.Font;
-            BackColor = Color.FromArgb(246, 247, 249);
+            BackColor = AppInfo.Panel;
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = false; MaximizeBox = false; ShowInTaskbar = false;
             StartPosition = FormStartPosition.CenterParent;

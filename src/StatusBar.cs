@@ -43,7 +43,7 @@ namespace ZalvaVex
             // WM_PAINT avoid flicker.
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw |
                      ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            BackColor = Color.FromArgb(246, 247, 249);
+            BackColor = AppInfo.Panel;
             tip.SetToolTip(this, "[목표]를 누르면 이 회차 목표 글자 수, [자동 들여쓰기]를 누르면 켬/끔");
             // The timer stops once the message expires, so an idle bar gets no ticks.
             flashTimer.Tick += (s, e) => { if (flash != null && DateTime.Now > flashUntil) { flash = null; flashTimer.Stop(); Invalidate(); } };

@@ -55,7 +55,7 @@ namespace ZalvaVex
                 WebRequest wr = WebRequest.Create(u);
                 // Allows 4 seconds to connect and 4 to read the body.
                 wr.Timeout = 4000;
-                if (wr is HttpWebRequest hr) { hr.ReadWriteTimeout = 4000; hr.UserAgent = "ZalvaVex/1.0.2.0"; }
+                if (wr is HttpWebRequest hr) { hr.ReadWriteTimeout = 4000; hr.UserAgent = AppInfo.Name + "/" + AppInfo.Version; }
                 using (WebResponse resp = wr.GetResponse())
                 using (StreamReader sr = new StreamReader(resp.GetResponseStream()))
                 {
@@ -64,7 +64,7 @@ namespace ZalvaVex
                     ok = true;
                     // The comparison is numeric per part: "1.0.10" counts as newer, but "1.0.2"
                     // does not, since its missing revision ranks below 0.
-                    return new Version(m.Groups[1].Value) > new Version("1.0.2.0")
+                    return new Version(m.Groups[1].Value) > new Version(AppInfo.Version)
                         ? m.Groups[1].Value : null;
                 }
             }

@@ -459,7 +459,7 @@ namespace ZalvaVex
         public string InboxPath { get { return Path.Combine(Dir, InboxDir); } }
 
         /// <summary>파일 이름에서 앞 번호와 설명을 가른다 — "3 이야기" → (3, "이야기"), "이야기" → (번호 없음 → 맨 뒤, "이야기").</summary>
-        public static (int, string) InboxName(string fileName)
+        public static (int num, string note) InboxName(string fileName)
         {
             var stem = Path.GetFileNameWithoutExtension(fileName) ?? "";
             var m = System.Text.RegularExpressions.Regex.Match(stem, @"^\s*(\d+)[\s_.\-]*(.*)$");
@@ -504,7 +504,7 @@ namespace ZalvaVex
                 }
                 // Revisions go by leading number, and unnumbered ones (int.MaxValue) come last.
                 // Ties go by file name in ordinal order.
-                foreach (var x in g.OrderBy(x => InboxName(x.f).Item1).ThenBy(x => Path.GetFileName(x.f), StringComparer.Ordinal))
+                foreach (var x in g.OrderBy(x => InboxName(x.f).num).ThenBy(x => Path.GetFileName(x.f), StringComparer.Ordinal))
                 {
                     var fi = new FileInfo(x.f);
                     // This uses break, not continue. A revision that is too new or unreadable
@@ -514,7 +514,7 @@ namespace ZalvaVex
                     string text;
                     try { text = Doc.FromFile(File.ReadAllText(x.f, Encoding.UTF8)); }
                     catch { break; }
-                    var note = InboxName(x.f).Item2;
+                    var note = InboxName(x.f).note;
                     if (note.Length == 0) note = "바깥 수정";
                     var at = fi.LastWriteTime;
                     try
