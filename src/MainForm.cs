@@ -222,11 +222,10 @@ namespace ZalvaVex
             msTree = new WorkTree { Dock = DockStyle.Fill, IsManuscript = true, BackColor = Color.White };
             foreach (WorkTree t in new[] { matTree, msTree })
             {
-                WorkTree tt = t;
-                t.Enter += (o, e) => lastTree = tt;
-                t.DocClicked += d => OnTreeDoc(tt, d);
+                t.Enter += (o, e) => lastTree = t;
+                t.DocClicked += d => OnTreeDoc(t, d);
                 t.RevClicked += (d, n) => OnTreeRev(d, n);
-                t.NodeMenu += (n, p) => TreeMenu(tt, n).Show(tt, p);
+                t.NodeMenu += (n, p) => TreeMenu(t, n).Show(t, p);
                 t.Moved += () => { SaveJson(); RebuildTrees(); };
                 t.Font = Ui.Font;
             }
@@ -452,8 +451,7 @@ namespace ZalvaVex
             g.Clear(settings.FocusBack);
             Doc d = mainB?.Doc;
             if (d == null) return;
-            var cc = TextOps.Count(ed.Text);
-            int n = cc.total, sp = cc.nospace;
+            (int n, int sp) = TextOps.Count(ed.Text);
             int goal = d.EffectiveGoal;
             // Blend at 0.45 moves the text color 45% toward the background. Example: black on
             // white gives (114,114,114).
@@ -533,7 +531,7 @@ namespace ZalvaVex
                     string path()
                     {
                         List<string> parts = new List<string>();
-                        for (Control x = child; x != null && x != (Control)this; x = x.Parent)
+                        for (Control x = child; x != null && x != this; x = x.Parent)
                             parts.Add(x.GetType().Name + (string.IsNullOrEmpty(x.Name) ? "" : ":" + x.Name));
                         parts.Reverse();
                         return string.Join(" > ", parts.ToArray());
@@ -598,7 +596,7 @@ namespace ZalvaVex
 
         static string TestView { get { return Environment.GetEnvironmentVariable("IZ_TEST_VIEW"); } }
 
-        async protected override void OnShown(EventArgs e)
+        protected override async void OnShown(EventArgs e)
         {
             base.OnShown(e);
             string info = Environment.GetEnvironmentVariable("IZ_TEST_INFO");
@@ -626,7 +624,7 @@ namespace ZalvaVex
         // 스크린샷 자동 점검 (IZ_TEST_VIEW=compare | material | focus | phonefull | phonefull_page | settings | changeroot)
         void RunTestView()
         {
-            string v = Environment.GetEnvironmentVariable("IZ_TEST_VIEW");
+            string v = TestView;
             if (string.IsNullOrEmpty(v)) return;
             Doc pick = work?.AllDocs().FirstOrDefault(d => d.IsManuscript && d.Title.StartsWith("3화"));
             if (pick != null) { OpenDoc(pick); ed.Select(Math.Max(0, ed.TextLength), 0); ed.ScrollToCaret(); msTree.NodeOf(pick)?.Expand(); }
@@ -713,19 +711,19 @@ namespace ZalvaVex
         {
             return new List<TutorialForm.Step>
             {
-                new TutorialForm.Step { Title = "작품", Target = () => (Control)btnWork,
+                new TutorialForm.Step { Title = "작품", Target = () => btnWork,
                     Body = "[작품 ▾]에서 새 작품을 만들거나 다른 작품을 엽니다. 작품 하나가 폴더 하나입니다." },
-                new TutorialForm.Step { Title = "폴더 만들기", Target = () => (Control)btnNewFolder,
+                new TutorialForm.Step { Title = "폴더 만들기", Target = () => btnNewFolder,
                     Body = "[+ 새 폴더]를 누르면 \"1부\", \"외전\"처럼 회차를 묶는 폴더가 생깁니다." },
-                new TutorialForm.Step { Title = "회차 만들기", Target = () => (Control)btnNewDoc,
+                new TutorialForm.Step { Title = "회차 만들기", Target = () => btnNewDoc,
                     Body = "[+ 새 문서]를 누르면 \"1화\"가 생깁니다. 첫 줄이 제목이고, 글자 수에서는 빠집니다.", Note = "단축키 Ctrl+N" },
-                new TutorialForm.Step { Title = "글쓰기와 rev", Target = () => (Control)edHost,
+                new TutorialForm.Step { Title = "글쓰기와 rev", Target = () => edHost,
                     Body = "그냥 쓰면 1.5초 뒤 자동 저장됩니다. 문서를 처음 고치면 rev 1이 생기고, 왼쪽 트리에 r.1로 보입니다. 다음에 다시 열어 고치면 rev 2, rev 3…" },
-                new TutorialForm.Step { Title = "이전 버전", Target = () => (Control)btnCompare,
+                new TutorialForm.Step { Title = "이전 버전", Target = () => btnCompare,
                     Body = "고치기 전 글(rev)과 나란히 봅니다. 바뀐 줄은 색으로 표시되고, 같은 문단끼리 같이 스크롤됩니다. [이 버전으로 되돌리기]·[이 rev 지우기]도 여기서 합니다." },
-                new TutorialForm.Step { Title = "오른쪽 칸", Target = () => (Control)tabPhone.Parent,
+                new TutorialForm.Step { Title = "오른쪽 칸", Target = () => tabPhone.Parent,
                     Body = "[휴대폰]: 독자가 보는 휴대폰 화면 미리보기(누르면 그 자리에서 고침, 글 창과 같이 스크롤)\n[자료]: 인물·설정 같은 자료를 옆에 띄워 보며 쓰기\n[×] 또는 위 [미리보기](F12)로 이 칸을 끄고 켭니다." },
-                new TutorialForm.Step { Title = "집중 모드", Target = () => (Control)btnFocus,
+                new TutorialForm.Step { Title = "집중 모드", Target = () => btnFocus,
                     Body = "글만 남기고 화면을 꽉 채웁니다. 색은 [설정]에서 바꿀 수 있고, Esc나 F11로 나갑니다.",
                     Note = "[단락 번호]를 누르면 문단마다 번호가 보입니다 (Ctrl+L)" },
             };
@@ -970,12 +968,9 @@ namespace ZalvaVex
         // ═══════════════ 목록 ═══════════════
         void RebuildTrees()
         {
-            WorkTree tree = matTree;
-            WorkTree originTree = msTree;
             Doc doc = mainB?.Doc;
-            Doc current = doc;
-            originTree.CurrentDoc = doc;
-            tree.CurrentDoc = current;
+            msTree.CurrentDoc = doc;
+            matTree.CurrentDoc = doc;
             matTree.Rebuild(); msTree.Rebuild();
         }
 
@@ -1113,7 +1108,7 @@ namespace ZalvaVex
         {
             if (work == null) return;
             WorkTree tree = lastTree ?? msTree;
-            var pos = InsertPlace(tree); Node parent = pos.parent; int at = pos.index;
+            (Node parent, int at) = InsertPlace(tree);
             try
             {
                 if (tree.IsManuscript)
@@ -1145,8 +1140,8 @@ namespace ZalvaVex
         {
             if (work == null) return;
             WorkTree tree = lastTree ?? msTree;
-            var pos = InsertPlace(tree); Node parent = pos.parent; int at = pos.index;
-            string name = Ui.Ask(this, "새 폴더", tree.IsManuscript ? "폴더 이름 (예: 1부 봄비)" : "폴더 이름", tree.IsManuscript ? "새 폴더" : "새 폴더", false);
+            (Node parent, int at) = InsertPlace(tree);
+            string name = Ui.Ask(this, "새 폴더", tree.IsManuscript ? "폴더 이름 (예: 1부 봄비)" : "폴더 이름", "새 폴더", false);
             if (string.IsNullOrEmpty(name)) return;
             work.AddFolder(parent, name, at);
             if (!parent.IsDoc) parent.Open = true;
@@ -1366,8 +1361,7 @@ namespace ZalvaVex
             Doc d = mainB.Doc;
             // With no doc open, the work goal is shown, or 5500 with no work.
             if (d == null) { status.Set(0, 0, work != null ? work.Goal : 5500, false); return; }
-            var cc = TextOps.Count(ed.Text);
-            int total = cc.total, nospace = cc.nospace;
+            (int total, int nospace) = TextOps.Count(ed.Text);
             status.Set(total, nospace, d.EffectiveGoal, d.Goal > 0);
             if (focusOn) { focusBottom.Invalidate(); focusCount.Invalidate(); }
         }
@@ -1486,7 +1480,7 @@ namespace ZalvaVex
             int s, e;
             bool wholeDoc = pe.SelectionLength == 0;
             if (wholeDoc) { s = 1; e = TextOps.Lines(t).Length - 1; }
-            else { var sl = pe.SelectedLines(); s = sl.Item1; e = sl.Item2; }
+            else (s, e) = pe.SelectedLines();
             // 고른 줄만 바꿔 넣음 — 되돌리기가 그대로 남고 글 뒤쪽은 손대지 않음.
             int from = TextOps.LineStart(t, Math.Max(1, s));
             int to = TextOps.LineStart(t, e + 1);
@@ -1631,7 +1625,7 @@ namespace ZalvaVex
             int caret = Math.Min(ed.SelectionStart, t.Length);
             int ln = TextOps.LineOf(t, caret);
             phone.SetCaret(ln, caret - TextOps.LineStart(t, ln), ed.Focused && ed.SelectionLength == 0);
-            if (Environment.GetEnvironmentVariable("IZ_TEST_VIEW") != null && ed.TextLength > 0)
+            if (TestView != null && ed.TextLength > 0)
                 PhoneReport(TextOps.LineOf(t, Math.Max(0, Math.Min(ed.GetCharIndexFromPosition(new Point(4, 4)), t.Length))));
         }
 
@@ -1655,7 +1649,7 @@ namespace ZalvaVex
             int v, c;
             phone.TopSource(out v, out c);
             phone.AccessibleName = string.Format("휴대폰 미리보기 위={0}:{1} 글창위={2}", v, c, edLine);
-            if (Environment.GetEnvironmentVariable("IZ_TEST_VIEW") == null) return;
+            if (TestView == null) return;
             try
             {
                 Rectangle r = phone.RectangleToScreen(phone.ClientRectangle);
@@ -1752,11 +1746,11 @@ namespace ZalvaVex
                         int och = oldEd.GetCharIndexFromPosition(new Point(2, 2));
                         int ooi = Array.BinarySearch(cmpOldStarts, och);
                         if (ooi < 0) ooi = Math.Max(0, ~ooi - 1);
-                        int L = li;
-                        while (L < cmpNewLines.Length - 1 && cmpNewLines[L].Trim().Length == 0) L++;
-                        int M = ooi;
-                        while (M < cmpOldLines.Length - 1 && cmpOldLines[M].Trim().Length == 0) M++;
-                        File.AppendAllText(SyncLog, cmpNewLines[L].Trim() + "\t" + cmpOldLines[M].Trim() + "\n", new System.Text.UTF8Encoding(false));
+                        int newTop = li;
+                        while (newTop < cmpNewLines.Length - 1 && cmpNewLines[newTop].Trim().Length == 0) newTop++;
+                        int oldTop = ooi;
+                        while (oldTop < cmpOldLines.Length - 1 && cmpOldLines[oldTop].Trim().Length == 0) oldTop++;
+                        File.AppendAllText(SyncLog, cmpNewLines[newTop].Trim() + "\t" + cmpOldLines[oldTop].Trim() + "\n", new System.Text.UTF8Encoding(false));
                     }
                     catch { }
             }
