@@ -519,7 +519,7 @@ namespace ZalvaVex
                 var parts = rel.Split('/');
                 if (rel.Contains("..") || Path.IsPathRooted(rel) || parts.Length < 2
                     || parts.Any(s => s.Trim().Length == 0)
-                    || (parts[0] != "원고" && parts[0] != "자료"))
+                    || (parts[0] != Work.ManuscriptDir && parts[0] != Work.MaterialDir))
                     throw new McpError($"문서 '{doc}'이(가) 없습니다. 새 문서는 '원고/71화'나 '자료/인물/하린'처럼 경로로 주세요");
                 if (parts.Any(s => s.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0))
                     throw new McpError("경로에 파일 이름으로 못 쓰는 글자가 있습니다: " + rel);
@@ -568,9 +568,9 @@ namespace ZalvaVex
 
             // 작품이 닫혀 있으면 잠금을 잡고 받을 판을 바로 받아 저장한다.
             // Iz Writer가 열어 두어 잠겨 있으면 파일만 두고, 열린 프로그램이 받는다.
-            using (var lock2 = Work.TryLock(dir))
+            using (var lk = Work.TryLock(dir))
             {
-                if (lock2 == null)
+                if (lk == null)
                 {
                     sb.AppendLine("작품이 Iz Writer에 열려 있어 열린 프로그램이 2초 안에 판으로 받습니다. 확인은 read_log로.");
                     return sb.ToString().TrimEnd();
@@ -608,7 +608,7 @@ namespace ZalvaVex
         private static string ReadLog(string work, int lines)
         {
             var dir = FindWork(work);
-            var log = Path.Combine(dir, "받을 판", "처리 기록.txt");
+            var log = Path.Combine(dir, Work.InboxDir, Work.InboxLogName);
             if (!File.Exists(log)) return "처리 기록 없음(받을 판으로 받은 판이 아직 없음)";
             var all = File.ReadAllLines(log, Encoding.UTF8);
             // Clamped to 1..500: 0 gives one line and 1000 gives 500.
@@ -616,10 +616,10 @@ namespace ZalvaVex
             var tail = all.Skip(Math.Max(0, all.Length - n));
             // Counts .txt files in subfolders of the inbox only. Files lying directly in it, the
             // log among them, are not counted as waiting.
-            var waiting = Directory.GetFiles(Path.Combine(dir, "받을 판"), "*.txt",
+            var waiting = Directory.GetFiles(Path.Combine(dir, Work.InboxDir), "*.txt",
                                              SearchOption.AllDirectories)
-                .Count(f => !string.Equals(Path.GetFileName(f), "처리 기록.txt", StringComparison.OrdinalIgnoreCase)
-                            && Path.GetDirectoryName(f) != Path.Combine(dir, "받을 판"));
+                .Count(f => !string.Equals(Path.GetFileName(f), Work.InboxLogName, StringComparison.OrdinalIgnoreCase)
+                            && Path.GetDirectoryName(f) != Path.Combine(dir, Work.InboxDir));
             return string.Join("\n", tail) + (waiting > 0 ? $"\n(아직 안 받은 파일 {waiting}개)" : "");
         }
 

@@ -56,12 +56,12 @@ namespace ZalvaVex
         {
             c = Color.Empty;
             var p = v.Split(',');
-            byte r, g, b2;
+            byte r, g, b;
             // Needs exactly three parts, each 0–255. Otherwise the caller keeps its current
             // colour.
-            if (p.Length != 3 || !byte.TryParse(p[0], out r) || !byte.TryParse(p[1], out g) || !byte.TryParse(p[2], out b2))
+            if (p.Length != 3 || !byte.TryParse(p[0], out r) || !byte.TryParse(p[1], out g) || !byte.TryParse(p[2], out b))
                 return false;
-            c = Color.FromArgb(r, g, b2);
+            c = Color.FromArgb(r, g, b);
             return true;
         }
 
@@ -120,7 +120,7 @@ namespace ZalvaVex
                     s.FocusWidth = fw;
                 float ff;
                 if (d.TryGetValue("focusfont", out v)
-                    && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out ff)
+                    && float.TryParse(v, NumberStyles.Float, inv, out ff)
                     && ff >= 8 && ff <= 60) s.FocusFontSize = ff;
                 int pw;
                 if (d.TryGetValue("phonewidth", out v) && int.TryParse(v, out pw) && pw >= 300 && pw <= 480)
@@ -191,7 +191,7 @@ namespace ZalvaVex
                 sb.AppendLine("focusback=" + C(FocusBack));
                 sb.AppendLine("focusfore=" + C(FocusFore));
                 sb.AppendLine("focuswidth=" + FocusWidth);
-                sb.AppendLine("focusfont=" + FocusFontSize.ToString(CultureInfo.InvariantCulture));
+                sb.AppendLine("focusfont=" + FocusFontSize.ToString(inv));
                 sb.AppendLine("phonewidth=" + PhoneWidth);
                 sb.AppendLine("phonefont=" + PhoneFont);
                 sb.AppendLine("righttab=" + RightTab);
