@@ -92,7 +92,7 @@ namespace ZalvaVex
 
             // MinimumSize gives the four buttons a common floor, so short labels do not make
             // narrow buttons.
-            Button B(string s, Action g)
+            Button B(string s, Action a)
             {
                 var b = new Button
                 {
@@ -101,7 +101,7 @@ namespace ZalvaVex
                     MinimumSize = new Size(96, 26),
                     Margin = new Padding(0, 2, 4, 2)
                 };
-                b.Click += (o, e) => g();
+                b.Click += (o, e) => a();
                 return b;
             }
         }

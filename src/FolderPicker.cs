@@ -257,7 +257,7 @@ namespace ZalvaVex
                         // A node that was never expanded is loaded in full, which already includes
                         // the new folder. Otherwise the new node is appended unsorted.
                         if (sel.Nodes.Count == 1 && sel.Nodes[0].Text == Dummy) Fill(sel);
-                        else { var child = new TreeNode(Path.GetFileName(p)) { Tag = p }; sel.Nodes.Add(child); }
+                        else sel.Nodes.Add(new TreeNode(Path.GetFileName(p)) { Tag = p });
                         sel.Expand();
                         foreach (TreeNode c in sel.Nodes)
                             if (string.Equals(c.Tag as string, p, StringComparison.OrdinalIgnoreCase)) { tree.SelectedNode = c; break; }

@@ -30,8 +30,8 @@ namespace ZalvaVex
         {
             Control c = f.ActiveControl;
             // Descends through nested containers to the innermost focused control.
-            while (c is ContainerControl && ((ContainerControl)c).ActiveControl != null)
-                c = ((ContainerControl)c).ActiveControl;
+            while (c is ContainerControl cc && cc.ActiveControl != null)
+                c = cc.ActiveControl;
             return c;
         }
 

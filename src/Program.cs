@@ -394,14 +394,13 @@ namespace ZalvaVex
                 File.WriteAllText(Path.Combine(w4.InboxPath, "메모.txt"), "받을 판 맨 위 파일은 건드리지 않음");
 
                 w4.TakeInbox();
-                string idesc = "inbox revs in name order";
                 bool ii = d4.Rev == baseRev + 3
                     && d4.RevInfoOf(baseRev + 1)?.Note == "초고2"
                     && d4.RevInfoOf(baseRev + 2)?.Note == "퇴고1"
                     && d4.RevInfoOf(baseRev + 3)?.Note == "원고1"
                     && d4.ReadRev(baseRev + 2).Contains("퇴고1.") && d4.Text.Contains("원고1.")
                     && File.ReadAllText(d4.FullPath, Encoding.UTF8).Contains("원고1.");
-                ok(idesc, ii, string.Join(",", d4.Revs.Select(x => x.N + ":" + x.Note)));
+                ok("inbox revs in name order", ii, string.Join(",", d4.Revs.Select(x => x.N + ":" + x.Note)));
                 // 회차의 시각은 파일의 원래 시각 — 받은 때(지금)가 아니다
                 ok("inbox rev time = file time", d4.RevInfoOf(baseRev + 1)?.Time == new DateTime(2026, 11, 14, 10, 0, 0));
 
@@ -571,7 +570,6 @@ namespace ZalvaVex
 
                 // 회차 지우기 — 뒤의 번호가 하나씩 당겨진다
                 d2.DeleteRev(1);
-                string tg = "delete rev1 → renumber";
                 // Worked example: revs 1 to 5 become 1 to 4, and old rev 2's text is now rev 1.
                 // The r5 file is gone, and the revert note at the new rev 4 now says "rev 1"
                 // instead of "rev 2".
@@ -579,7 +577,7 @@ namespace ZalvaVex
                     && string.Join(",", d2.Revs.Select(x => x.N)) == "1,2,3,4"
                     && d2.ReadRev(1) == te
                     && !File.Exists(d2.RevPath(5));
-                ok(tg, td && d2.RevInfoOf(4).Note == "rev 1로 되돌림",
+                ok("delete rev1 → renumber", td && d2.RevInfoOf(4).Note == "rev 1로 되돌림",
                    $"rev{d2.Rev} [{string.Join(",", d2.Revs.Select(x => x.N))}] note={d2.RevInfoOf(4)?.Note} r5={File.Exists(d2.RevPath(5))}");
                 bool cannot = false;
                 // Deleting the open rev throws InvalidOperationException and leaves the list

@@ -83,13 +83,13 @@ namespace ZalvaVex
         // 제목 로고. 누르면 홈페이지를 연다
         public static PictureBox LogoBox(ToolTip tip, int height)
         {
-            Image L = AppInfo.Logo;
+            Image logo = AppInfo.Logo;
             // Width keeps the logo's proportions: a 400x100 logo at height 32 becomes 128x32.
             PictureBox pb = new PictureBox
             {
-                Image = L,
+                Image = logo,
                 SizeMode = PictureBoxSizeMode.Zoom,
-                Size = new Size(height * L.Width / L.Height, height),
+                Size = new Size(height * logo.Width / logo.Height, height),
                 Cursor = Cursors.Hand,
                 Margin = new Padding(0, 0, 12, 0),
                 Anchor = AnchorStyles.Left
@@ -287,8 +287,8 @@ namespace ZalvaVex
             // Only scales from 1 to 3 are used; anything else falls back to 1.
             if (k < 1f || k > 3f) k = 1f;
             // With k = 1.5, S(460, 0) becomes 690x0.
-            Size S(int w, int l) => new Size((int)(w * k), (int)(l * k));
-            Padding P(int l, int t, int r, int m) => new Padding((int)(l * k), (int)(t * k), (int)(r * k), (int)(m * k));
+            Size S(int w, int h) => new Size((int)(w * k), (int)(h * k));
+            Padding P(int l, int t, int r, int b) => new Padding((int)(l * k), (int)(t * k), (int)(r * k), (int)(b * k));
             Font vf = k == 1f ? Font : new Font(Font.FontFamily, Font.Size * k);
             using (Form f = new Form
             {
