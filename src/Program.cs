@@ -139,28 +139,28 @@ namespace ZalvaVex
             string log = args.Where(a => a.StartsWith("log=")).Select(a => a.Substring(4)).FirstOrDefault();
             // The first argument that is not log= is the work folder. With none, the last opened
             // work from settings is used.
-            string a0 = args.FirstOrDefault(a => !a.StartsWith("log="));
+            string dir = args.FirstOrDefault(a => !a.StartsWith("log="));
             List<string> lines = new List<string>();
             int code = 0;
             try
             {
-                if (string.IsNullOrWhiteSpace(a0)) a0 = Settings.Load().LastWork;
-                if (string.IsNullOrWhiteSpace(a0) || !File.Exists(Path.Combine(a0, "work.json")))
-                { lines.Add("작품 폴더가 아닙니다(work.json 없음): " + a0); code = 1; }
+                if (string.IsNullOrWhiteSpace(dir)) dir = Settings.Load().LastWork;
+                if (string.IsNullOrWhiteSpace(dir) || !File.Exists(Path.Combine(dir, "work.json")))
+                { lines.Add("작품 폴더가 아닙니다(work.json 없음): " + dir); code = 1; }
                 else
                 {
                     // The path is normalized only after the work.json check, to a full path with
                     // no trailing separator, so the lock and the load use the same form.
-                    a0 = Path.GetFullPath(a0.Trim().TrimEnd('\\', '/'));
+                    dir = Path.GetFullPath(dir.Trim().TrimEnd('\\', '/'));
                     // TryLock gives null while the lock is held elsewhere, and a using block
                     // accepts null. The lock stays held until work.json is saved, so intake and
                     // save both happen under it.
-                    using (FileStream lk = Work.TryLock(a0))
+                    using (FileStream lk = Work.TryLock(dir))
                     {
-                        if (lk == null) { lines.Add("작품이 Iz Writer에서 열려 있어 프로그램이 받습니다: " + a0); code = 2; }
+                        if (lk == null) { lines.Add("작품이 Iz Writer에서 열려 있어 프로그램이 받습니다: " + dir); code = 2; }
                         else
                         {
-                            Work work = Work.Load(a0, readOnly: false);
+                            Work work = Work.Load(dir, readOnly: false);
                             // Edits made while the work was closed are taken before the inbox
                             // drafts.
                             work.TakeClosedChanges();
@@ -168,7 +168,7 @@ namespace ZalvaVex
                             // One save covers all documents, hence the break at the first one that
                             // needs it.
                             foreach (Doc dd in work.AllDocs()) if (dd.NeedsJson) { work.SaveJson(); break; }
-                            lines.Add("작품: " + work.Title + " (" + a0 + ")");
+                            lines.Add("작품: " + work.Title + " (" + dir + ")");
                             lines.AddRange(work.Notices);
                             if (work.Notices.Count == 0) lines.Add("받을 것 없음");
                         }
