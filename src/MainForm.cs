@@ -992,11 +992,17 @@ namespace ZalvaVex
             OpenCompare(n);   // 트리에서 rev를 누르면 왼쪽이 그 rev로 바뀜
         }
 
-        ContextMenuStrip TreeMenu(WorkTree tree, Node n)
+        // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
+        ContextMenuStrip NewMenu()
         {
             ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
-            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
             cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
+            return cm;
+        }
+
+        ContextMenuStrip TreeMenu(WorkTree tree, Node n)
+        {
+            ContextMenuStrip cm = NewMenu();
             // The Trash node itself is not "in trash". It gets its own menu below.
             bool inTrash = n != null && work.IsInTrash(n) && n != work.Trash;
             if (n == work.Trash)
@@ -1215,9 +1221,7 @@ namespace ZalvaVex
 
         ContextMenuStrip MaterialMenu()
         {
-            ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
-            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
-            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
+            ContextMenuStrip cm = NewMenu();
             if (work == null) return cm;
             foreach (Node g in work.Material.Children)
             {
@@ -1411,9 +1415,7 @@ namespace ZalvaVex
 
         ContextMenuStrip WorkMenu()
         {
-            ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
-            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
-            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
+            ContextMenuStrip cm = NewMenu();
             List<string> all = new List<string>();
             try { if (Directory.Exists(settings.RootDir)) all.AddRange(Directory.GetDirectories(settings.RootDir).Where(Work.IsWork).OrderBy(x => x)); }
             catch { }
@@ -1770,9 +1772,7 @@ namespace ZalvaVex
         // ═══════════════ rev 메뉴 ═══════════════
         ContextMenuStrip RevMenu()
         {
-            ContextMenuStrip cm = new ContextMenuStrip { Font = Ui.Font };
-            // 닫힌 메뉴는 누른 항목의 일이 끝난 뒤 놓아 준다
-            cm.Closed += (o, e) => BeginInvoke(new Action(cm.Dispose));
+            ContextMenuStrip cm = NewMenu();
             Doc d = mainB.Doc;
             if (d == null) return cm;
             foreach (RevInfo r in d.Revs.Where(x => x.N != d.Rev).OrderByDescending(x => x.N))
